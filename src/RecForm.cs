@@ -265,6 +265,7 @@ namespace BrineTra {
             if (h > maxH) { w = (int)Math.Round(w * (double)maxH / h); h = maxH; }
             // 인코더의 최대 영상 크기(4K) 안에 들게 줄인다.
             if (w > 4096 || h > 2304) { double k = Math.Min(4096.0 / w, 2304.0 / h); w = (int)(w * k); h = (int)(h * k); }
+            w &= ~1; h &= ~1; // 인코더가 짝수 크기를 원한다 (1366×768을 720p로 줄이면 1281×720이 된다)
             Directory.CreateDirectory(_outDir);
             // The file name comes from the start time to the second, so two recordings started in
             // the same second would get the same name.
