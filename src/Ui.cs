@@ -32,7 +32,7 @@ namespace CyraliaShared {
         public static LinkLabel Header(Form f, string title, string sub) {
             var p = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Brand, Padding = new Padding(22, 10, 22, 0) };
             var upd = new LinkLabel { AutoSize = true, Dock = DockStyle.Right, Visible = false, LinkColor = Color.White, Font = F(9.5f, FontStyle.Bold) };
-            p.Controls.Add(new Label { Text = sub, AutoSize = true, Dock = DockStyle.Top, ForeColor = Color.White, Margin = new Padding(0) });
+            p.Controls.Add(new Label { Text = sub, AutoSize = true, Dock = DockStyle.Top, ForeColor = Color.White });
             p.Controls.Add(new Label { Text = title, AutoSize = true, Dock = DockStyle.Top, ForeColor = Color.White, Font = F(16, FontStyle.Bold) });
             p.Controls.Add(upd);
             f.Controls.Add(p);

@@ -121,22 +121,12 @@ namespace CyraliaMedia {
             public void SetCurrentLength(int len) { _len = len; }
         }
 
-        static byte[] Bytes(IMFSample s) {
-            IMFMediaBuffer b; IntPtr p; int max, len;
-            s.ConvertToContiguousBuffer(out b);
-            b.Lock(out p, out max, out len);
-            var data = new byte[len];
-            Marshal.Copy(p, data, 0, len);
-            b.Unlock();
-            return data;
-        }
-
         sealed class SinkWriter : IMFSinkWriter {
             readonly string _path;
             readonly List<Attrs> _streams = new List<Attrs>();
             // Frames queue up for ffmpeg as they do for Windows' encoder, so WriteSample does not wait on it.
             readonly BlockingCollection<byte[]> _queue = new BlockingCollection<byte[]>(64);
-            Process _enc; Thread _feed; FileStream _pcm; byte[] _last; long _frames, _num, _den;
+            Process _enc; Thread _feed; Attrs _audio; FileStream _pcm; byte[] _last; long _frames, _num, _den;
             public SinkWriter(string path) { _path = path; }
 
             public int AddStream(IMFMediaType t, out int index) { index = _streams.Count; _streams.Add((Attrs)t); return 0; }
@@ -144,7 +134,7 @@ namespace CyraliaMedia {
 
             public int BeginWriting() {
                 foreach (Attrs t in _streams) {
-                    if (!G.MediaType_Video.Equals(t.D[G.MT_MAJOR_TYPE])) { _pcm = File.Create(_path + ".pcm"); continue; }
+                    if (!G.MediaType_Video.Equals(t.D[G.MT_MAJOR_TYPE])) { _audio = t; _pcm = File.Create(_path + ".pcm"); continue; }
                     long size = t.N(G.MT_FRAME_SIZE), rate = t.N(G.MT_FRAME_RATE);
                     _num = rate >> 32; _den = rate & 0xFFFFFFFF;
                     _enc = Run("ffmpeg", "-f rawvideo -pix_fmt bgr0 -s " + (size >> 32) + "x" + (size & 0xFFFFFFFF) + " -r " + _num + "/" + _den + " -i - -c:v libx264 -preset veryfast -pix_fmt yuv420p -b:v " +
@@ -157,7 +147,12 @@ namespace CyraliaMedia {
             }
 
             public int WriteSample(int index, IMFSample s) {
-                byte[] data = Bytes(s);
+                IMFMediaBuffer b; IntPtr p; int max, len;
+                s.ConvertToContiguousBuffer(out b);
+                b.Lock(out p, out max, out len);
+                var data = new byte[len];
+                Marshal.Copy(p, data, 0, len);
+                b.Unlock();
                 if (!G.MediaType_Video.Equals(_streams[index].D[G.MT_MAJOR_TYPE])) { _pcm.Write(data, 0, data.Length); return 0; }
                 long t; s.GetSampleTime(out t);
                 // Frame slots that passed with no sample repeat the last frame.
@@ -172,10 +167,9 @@ namespace CyraliaMedia {
                 _enc.StandardInput.Close(); _enc.WaitForExit();
                 if (_enc.ExitCode != 0) return E_FAIL;
                 string args = "-i \"" + _path + ".v.mp4\"";
-                Attrs a = _pcm == null ? null : _streams.Find(x => G.MediaType_Audio.Equals(x.D[G.MT_MAJOR_TYPE]));
-                if (a != null) {
+                if (_pcm != null) {
                     _pcm.Close();
-                    args += " -f s16le -ar " + a.N(G.MT_AUDIO_SAMPLES_PER_SECOND) + " -ac " + a.N(G.MT_AUDIO_NUM_CHANNELS) + " -i \"" + _path + ".pcm\" -c:a aac -b:a " + a.N(G.MT_AUDIO_AVG_BYTES_PER_SECOND) * 8;
+                    args += " -f s16le -ar " + _audio.N(G.MT_AUDIO_SAMPLES_PER_SECOND) + " -ac " + _audio.N(G.MT_AUDIO_NUM_CHANNELS) + " -i \"" + _path + ".pcm\" -c:a aac -b:a " + _audio.N(G.MT_AUDIO_AVG_BYTES_PER_SECOND) * 8;
                 }
                 Process mux = Run("ffmpeg", args + " -c:v copy -y \"" + _path + "\"", false, false);
                 mux.WaitForExit();
