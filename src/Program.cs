@@ -53,6 +53,7 @@ namespace BrineTra {
             // buffer, so it is saved before Unlock.
             using (var bmp = new Bitmap(w, h, w * 4, PixelFormat.Format32bppRgb, p)) bmp.Save(png);
             b.Unlock();
+            Marshal.ReleaseComObject(best);
             return w + "x" + h + " at " + (bt / 1e7).ToString("0.00") + "s len " + len;
         }
 

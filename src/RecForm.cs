@@ -332,7 +332,7 @@ namespace BrineTra {
             // If the file is missing, the size is reported as 0 instead of throwing.
             long sz = File.Exists(r.Path) ? new FileInfo(r.Path).Length : 0;
             _status.ForeColor = Ui.BrandDeep;
-            _status.Text = "저장했어요: " + Path.GetFileName(r.Path) + " (" + Clock(r.Elapsed) + ", " + Ui.Size(sz) + ")" + (warn != "" ? "\r\n" + warn + "소리 없이 녹화했어요." : "");
+            _status.Text = "저장했어요: " + Path.GetFileName(r.Path) + " (" + Clock(r.Elapsed) + ", " + Ui.Size(sz) + ")" + (warn != "" ? "\r\n" + warn + (r.Sys == null && r.Mic == null ? "소리 없이 녹화했어요." : "") : "");
         }
     }
 }

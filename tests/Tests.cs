@@ -60,6 +60,27 @@ public class Tests {
         Assert.True(File.Exists(lines.First(l => l.StartsWith("file:")).Substring(5)));
     }
 
+    // The window at 720p on an area that scales to an odd width (1010×800 → 909×720): H.264 takes only even sizes.
+    [Fact]
+    public void WindowRecordsAt720pAnAreaThatScalesToAnOddWidth() {
+        const BindingFlags at = BindingFlags.NonPublic | BindingFlags.Instance;
+        using (var f = new RecForm()) {
+            Func<string, object> field = n => typeof(RecForm).GetField(n, at).GetValue(f);
+            typeof(RecForm).GetField("_outDir", at).SetValue(f, Dir());
+            typeof(RecForm).GetField("_area", at).SetValue(f, new Rectangle(0, 0, 1010, 800));
+            ((RadioButton)field("_region")).Checked = true;
+            ((ComboBox)field("_size")).SelectedIndex = 2;
+            ((CheckBox)field("_count")).Checked = false;
+            f.Show();
+            MethodInfo toggle = typeof(RecForm).GetMethod("Toggle", at);
+            toggle.Invoke(f, null);
+            for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 1000; Thread.Sleep(20)) Application.DoEvents();
+            toggle.Invoke(f, null);
+            for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 30000 && field("_r") != null; Thread.Sleep(20)) Application.DoEvents();
+            Assert.StartsWith("저장했어요", ((Label)field("_status")).Text);
+        }
+    }
+
     [Fact]
     public void ShotSavesAPictureOfTheWindowsSize() {
         string png = Path.Combine(Dir(), "shot.png");
