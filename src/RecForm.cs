@@ -276,11 +276,11 @@ namespace BrineTra {
                 Bpp = _quality.SelectedIndex == 1 ? 0.12 : _quality.SelectedIndex == 2 ? 0.05 : 0.07,
                 Cursor = _cursor.Checked, Path = path,
             };
-            string warn = "", d;
+            string warn = "", why;
             // A missing audio device only adds a warning, and recording continues without that
             // source.
-            if (_sys.Checked) { r.Sys = AudioSource.Open(true, out d); if (d != null) warn += d + ". "; }
-            if (_mic.Checked) { r.Mic = AudioSource.Open(false, out d); if (d != null) warn += d + ". "; }
+            if (_sys.Checked) { r.Sys = AudioSource.Open(true, out why); if (why != null) warn += why + ". "; }
+            if (_mic.Checked) { r.Mic = AudioSource.Open(false, out why); if (why != null) warn += why + ". "; }
             if (r.Sys != null && r.Mic != null) r.Sys.Gain = 0.8f; // 둘을 섞어도 귀가 아프지 않게
             // Finished is raised off the UI thread, so Done is marshalled back with BeginInvoke.
             r.Finished += () => BeginInvoke(new Action(() => Done(r, warn)));
@@ -318,7 +318,7 @@ namespace BrineTra {
             Activate();
             if (r.Error != null) {
                 string why = r.Error.Message;
-                if (r.Error is System.Runtime.InteropServices.COMException ce)
+                if (r.Error is COMException ce)
                     if (ce.ErrorCode == unchecked((int)0xC00D36B4) || ce.ErrorCode == unchecked((int)0xC00D5212))
                         why = "이 PC의 윈도우에 동영상 인코더가 없어요. Windows N 버전이면 '미디어 기능 팩'을 설치해 주세요.";
                 _status.ForeColor = Ui.Danger;
