@@ -109,12 +109,12 @@ namespace BrineTra {
             _rec.Click += (s, e) => Toggle();
 
             Shown += (s, e) => {
-                // F9 and F10 with no modifier are tried first (0x4000 is the no-repeat flag, 0x78
-                // and 0x79 are F9 and F10). If F9 is taken, Ctrl+Shift (0x0006) is tried. If both
-                // fail, the key names become null and the buttons are the only control.
-                if (RegisterHotKey(Handle, 1, 0x4000, 0x78)) RegisterHotKey(Handle, 2, 0x4000, 0x79);
-                else if (RegisterHotKey(Handle, 1, 0x4006, 0x78)) {
-                    RegisterHotKey(Handle, 2, 0x4006, 0x79);
+                // F9 and F10 with no modifier are tried first (0x4000 is the no-repeat flag). If F9
+                // is taken, Ctrl+Shift (0x0006) is tried. If both fail, the key names become null
+                // and the buttons are the only control.
+                if (RegisterHotKey(Handle, 1, 0x4000, (int)Keys.F9)) RegisterHotKey(Handle, 2, 0x4000, (int)Keys.F10);
+                else if (RegisterHotKey(Handle, 1, 0x4006, (int)Keys.F9)) {
+                    RegisterHotKey(Handle, 2, 0x4006, (int)Keys.F10);
                     KeyStop = "Ctrl+Shift+F9"; KeyPause = "Ctrl+Shift+F10";
                 } else { KeyPause = null; KeyStop = null; }
                 _rec.Text = "●  녹화 시작" + (KeyStop != null ? " (" + KeyStop + ")" : "");
