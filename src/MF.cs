@@ -15,13 +15,13 @@ namespace CyraliaMedia {
         public static IMFMediaType Type(Guid major, Guid sub) {
             IMFMediaType t;
             Check(MFCreateMediaType(out t), "MFCreateMediaType");
-            t.SetGUID(G.MT_MAJOR_TYPE, major); t.SetGUID(G.MT_SUBTYPE, sub);
+            t.SetGUID(Guids.MT_MAJOR_TYPE, major); t.SetGUID(Guids.MT_SUBTYPE, sub);
             return t;
         }
     }
 
     /// <summary>mfapi.h의 GUID 가운데 쓰는 것만.</summary>
-    public static class G {
+    public static class Guids {
         public static readonly Guid SR_ENABLE_ADVANCED_VIDEO_PROCESSING = new Guid("0f81da2c-b537-4672-a8b2-a681b17307a3");
         public static readonly Guid MediaType_Video = new Guid("73646976-0000-0010-8000-00aa00389b71"), MediaType_Audio = new Guid("73647561-0000-0010-8000-00aa00389b71");
         public static readonly Guid Video_RGB32 = new Guid("00000016-0000-0010-8000-00aa00389b71"), Video_H264 = new Guid("34363248-0000-0010-8000-00aa00389b71");

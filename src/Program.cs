@@ -15,15 +15,15 @@ namespace BrineTra {
             MF.MFCreateAttributes(out a, 1);
             // Advanced video processing lets the reader convert decoded frames to RGB32. Without
             // it, setting RGB32 fails.
-            MF.U32(a, G.SR_ENABLE_ADVANCED_VIDEO_PROCESSING, 1);
+            MF.U32(a, Guids.SR_ENABLE_ADVANCED_VIDEO_PROCESSING, 1);
             IMFSourceReader r;
             MF.Check(MF.MFCreateSourceReaderFromURL(mp4, a, out r), "열기");
             // 0xFFFFFFFC picks the first video stream.
             const int first = unchecked((int)0xFFFFFFFC);
-            IMFMediaType t = MF.Type(G.MediaType_Video, G.Video_RGB32);
+            IMFMediaType t = MF.Type(Guids.MediaType_Video, Guids.Video_RGB32);
             MF.Check(r.SetCurrentMediaType(first, IntPtr.Zero, t), "RGB32");
             IMFMediaType cur; r.GetCurrentMediaType(first, out cur);
-            long size = MF.GetU64(cur, G.MT_FRAME_SIZE, 0);
+            long size = MF.GetU64(cur, Guids.MT_FRAME_SIZE, 0);
             // MT_FRAME_SIZE packs the width in the high 32 bits and the height in the low 32 bits.
             // For example, 1920×1080 is (1920<<32)|1080.
             int w = (int)(size >> 32), h = (int)(size & 0xFFFFFFFF);

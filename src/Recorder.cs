@@ -41,25 +41,25 @@ namespace BrineTra {
                 MF.Startup();
                 MF.Check(MF.MFCreateSinkWriterFromURL(Path, IntPtr.Zero, null, out _w), "저장 파일");
                 Action<IMFMediaType> video = t => {
-                    MF.U64(t, G.MT_FRAME_SIZE, (long)OutW << 32 | (uint)OutH);
-                    MF.U64(t, G.MT_FRAME_RATE, (long)Fps << 32 | 1);
-                    MF.U64(t, G.MT_PIXEL_ASPECT_RATIO, 1L << 32 | 1);
-                    MF.U32(t, G.MT_INTERLACE_MODE, 2); // progressive
+                    MF.U64(t, Guids.MT_FRAME_SIZE, (long)OutW << 32 | (uint)OutH);
+                    MF.U64(t, Guids.MT_FRAME_RATE, (long)Fps << 32 | 1);
+                    MF.U64(t, Guids.MT_PIXEL_ASPECT_RATIO, 1L << 32 | 1);
+                    MF.U32(t, Guids.MT_INTERLACE_MODE, 2); // progressive
                 };
-                IMFMediaType v = MF.Type(G.MediaType_Video, G.Video_H264), vin = MF.Type(G.MediaType_Video, G.Video_RGB32);
+                IMFMediaType v = MF.Type(Guids.MediaType_Video, Guids.Video_H264), vin = MF.Type(Guids.MediaType_Video, Guids.Video_RGB32);
                 video(v); video(vin);
-                MF.U32(v, G.MT_AVG_BITRATE, (int)(Bpp * OutW * OutH * Fps));
-                MF.U32(vin, G.MT_DEFAULT_STRIDE, OutW * 4); // top-down
+                MF.U32(v, Guids.MT_AVG_BITRATE, (int)(Bpp * OutW * OutH * Fps));
+                MF.U32(vin, Guids.MT_DEFAULT_STRIDE, OutW * 4); // top-down
                 int vs, aus = -1;
                 MF.Check(_w.AddStream(v, out vs), "H.264");
                 MF.Check(_w.SetInputMediaType(vs, vin, null), "RGB32");
                 if (Sys != null || Mic != null) {
-                    IMFMediaType a = MF.Type(G.MediaType_Audio, G.Audio_AAC), pcm = MF.Type(G.MediaType_Audio, G.Audio_PCM);
+                    IMFMediaType a = MF.Type(Guids.MediaType_Audio, Guids.Audio_AAC), pcm = MF.Type(Guids.MediaType_Audio, Guids.Audio_PCM);
                     foreach (IMFMediaType t in new[] { a, pcm }) {
-                        MF.U32(t, G.MT_AUDIO_NUM_CHANNELS, 2); MF.U32(t, G.MT_AUDIO_SAMPLES_PER_SECOND, Rate); MF.U32(t, G.MT_AUDIO_BITS_PER_SAMPLE, 16);
+                        MF.U32(t, Guids.MT_AUDIO_NUM_CHANNELS, 2); MF.U32(t, Guids.MT_AUDIO_SAMPLES_PER_SECOND, Rate); MF.U32(t, Guids.MT_AUDIO_BITS_PER_SAMPLE, 16);
                     }
-                    MF.U32(a, G.MT_AUDIO_AVG_BYTES_PER_SECOND, 24000);
-                    MF.U32(pcm, G.MT_AUDIO_BLOCK_ALIGNMENT, 4); MF.U32(pcm, G.MT_AUDIO_AVG_BYTES_PER_SECOND, Rate * 4);
+                    MF.U32(a, Guids.MT_AUDIO_AVG_BYTES_PER_SECOND, 24000);
+                    MF.U32(pcm, Guids.MT_AUDIO_BLOCK_ALIGNMENT, 4); MF.U32(pcm, Guids.MT_AUDIO_AVG_BYTES_PER_SECOND, Rate * 4);
                     MF.Check(_w.AddStream(a, out aus), "AAC");
                     MF.Check(_w.SetInputMediaType(aus, pcm, null), "PCM");
                 }

@@ -13,12 +13,12 @@ namespace CyraliaMedia {
             MF.Check(MF.MFCreateSourceReaderFromURL(path, null, out r), "열기");
             // PD_DURATION comes as a PROPVARIANT (VT_UI8) whose value sits at offset 8.
             IntPtr pv = Marshal.AllocHGlobal(24);
-            try { MF.Check(r.GetPresentationAttribute(-1, G.PD_DURATION, pv), "길이"); i.Duration100ns = Marshal.ReadInt64(pv, 8); }
+            try { MF.Check(r.GetPresentationAttribute(-1, Guids.PD_DURATION, pv), "길이"); i.Duration100ns = Marshal.ReadInt64(pv, 8); }
             finally { Marshal.FreeHGlobal(pv); }
             IMFMediaType t;
             // 0xFFFFFFFC and 0xFFFFFFFD pick the first video and the first audio stream.
             MF.Check(r.GetNativeMediaType(unchecked((int)0xFFFFFFFC), 0, out t), "영상");
-            long size = MF.GetU64(t, G.MT_FRAME_SIZE, 0), rate = MF.GetU64(t, G.MT_FRAME_RATE, 0);
+            long size = MF.GetU64(t, Guids.MT_FRAME_SIZE, 0), rate = MF.GetU64(t, Guids.MT_FRAME_RATE, 0);
             i.W = (int)(size >> 32); i.H = (int)(size & 0xFFFFFFFF);
             i.Fps = (rate >> 32) / (double)(rate & 0xFFFFFFFF);
             i.HasAudio = r.GetNativeMediaType(unchecked((int)0xFFFFFFFD), 0, out t) >= 0;

@@ -65,15 +65,15 @@ namespace CyraliaMedia {
             r = null;
             Process p = Run("ffprobe", "-show_entries stream=codec_type,width,height,r_frame_rate:format=duration -of default=nw=1 \"" + url + "\"", false, true);
             if (p == null) return NO_CODEC;
-            var sr = new SourceReader { Path = url, Advanced = a != null && ((Attrs)a).N(G.SR_ENABLE_ADVANCED_VIDEO_PROCESSING) != 0 };
+            var sr = new SourceReader { Path = url, Advanced = a != null && ((Attrs)a).N(Guids.SR_ENABLE_ADVANCED_VIDEO_PROCESSING) != 0 };
             Attrs cur = null;
             foreach (string line in p.StandardOutput.ReadToEnd().Split('\n')) {
                 string[] kv = line.Trim().Split('=');
-                if (kv[0] == "codec_type" && kv[1] == "video" && sr.Video == null) cur = sr.Video = Media(G.MediaType_Video);
-                else if (kv[0] == "codec_type") { cur = null; if (kv[1] == "audio" && sr.Audio == null) sr.Audio = Media(G.MediaType_Audio); }
-                else if (kv[0] == "width" && cur != null) cur.D[G.MT_FRAME_SIZE] = long.Parse(kv[1]) << 32;
-                else if (kv[0] == "height" && cur != null) cur.D[G.MT_FRAME_SIZE] = cur.N(G.MT_FRAME_SIZE) | long.Parse(kv[1]);
-                else if (kv[0] == "r_frame_rate" && cur != null) { string[] f = kv[1].Split('/'); cur.D[G.MT_FRAME_RATE] = long.Parse(f[0]) << 32 | long.Parse(f[1]); }
+                if (kv[0] == "codec_type" && kv[1] == "video" && sr.Video == null) cur = sr.Video = Media(Guids.MediaType_Video);
+                else if (kv[0] == "codec_type") { cur = null; if (kv[1] == "audio" && sr.Audio == null) sr.Audio = Media(Guids.MediaType_Audio); }
+                else if (kv[0] == "width" && cur != null) cur.D[Guids.MT_FRAME_SIZE] = long.Parse(kv[1]) << 32;
+                else if (kv[0] == "height" && cur != null) cur.D[Guids.MT_FRAME_SIZE] = cur.N(Guids.MT_FRAME_SIZE) | long.Parse(kv[1]);
+                else if (kv[0] == "r_frame_rate" && cur != null) { string[] f = kv[1].Split('/'); cur.D[Guids.MT_FRAME_RATE] = long.Parse(f[0]) << 32 | long.Parse(f[1]); }
                 else if (kv[0] == "duration" && kv[1] != "N/A") sr.Duration = (long)(double.Parse(kv[1], System.Globalization.CultureInfo.InvariantCulture) * 1e7);
             }
             p.WaitForExit();
@@ -82,7 +82,7 @@ namespace CyraliaMedia {
             return 0;
         }
 
-        static Attrs Media(Guid major) { var t = new Attrs(); t.D[G.MT_MAJOR_TYPE] = major; return t; }
+        static Attrs Media(Guid major) { var t = new Attrs(); t.D[Guids.MT_MAJOR_TYPE] = major; return t; }
 
         // Wraps a managed object as a COM object of interface T.
         static T Com<T>(object o) { return (T)Marshal.GetTypedObjectForIUnknown(Marshal.GetComInterfaceForObject(o, typeof(T)), typeof(ComObject)); }
@@ -134,11 +134,11 @@ namespace CyraliaMedia {
 
             public int BeginWriting() {
                 foreach (Attrs t in _streams) {
-                    if (!G.MediaType_Video.Equals(t.D[G.MT_MAJOR_TYPE])) { _audio = t; _pcm = File.Create(_path + ".pcm"); continue; }
-                    long size = t.N(G.MT_FRAME_SIZE), rate = t.N(G.MT_FRAME_RATE);
+                    if (!Guids.MediaType_Video.Equals(t.D[Guids.MT_MAJOR_TYPE])) { _audio = t; _pcm = File.Create(_path + ".pcm"); continue; }
+                    long size = t.N(Guids.MT_FRAME_SIZE), rate = t.N(Guids.MT_FRAME_RATE);
                     _num = rate >> 32; _den = rate & 0xFFFFFFFF;
                     _enc = Run("ffmpeg", "-f rawvideo -pix_fmt bgr0 -s " + (size >> 32) + "x" + (size & 0xFFFFFFFF) + " -r " + _num + "/" + _den + " -i - -c:v libx264 -preset veryfast -pix_fmt yuv420p -b:v " +
-                        t.N(G.MT_AVG_BITRATE) + " -y \"" + _path + ".v.mp4\"", true, false);
+                        t.N(Guids.MT_AVG_BITRATE) + " -y \"" + _path + ".v.mp4\"", true, false);
                     if (_enc == null) return NO_CODEC;
                     _feed = new Thread(() => { foreach (byte[] f in _queue.GetConsumingEnumerable()) _enc.StandardInput.BaseStream.Write(f, 0, f.Length); }) { IsBackground = true };
                     _feed.Start();
@@ -153,7 +153,7 @@ namespace CyraliaMedia {
                 var data = new byte[len];
                 Marshal.Copy(p, data, 0, len);
                 b.Unlock();
-                if (!G.MediaType_Video.Equals(_streams[index].D[G.MT_MAJOR_TYPE])) { _pcm.Write(data, 0, data.Length); return 0; }
+                if (!Guids.MediaType_Video.Equals(_streams[index].D[Guids.MT_MAJOR_TYPE])) { _pcm.Write(data, 0, data.Length); return 0; }
                 long t; s.GetSampleTime(out t);
                 // Frame slots that passed with no sample repeat the last frame.
                 for (long n = (t * _num / _den + 5000000) / 10000000; _last != null && _frames < n; _frames++) _queue.Add(_last);
@@ -169,7 +169,7 @@ namespace CyraliaMedia {
                 string args = "-i \"" + _path + ".v.mp4\"";
                 if (_pcm != null) {
                     _pcm.Close();
-                    args += " -f s16le -ar " + _audio.N(G.MT_AUDIO_SAMPLES_PER_SECOND) + " -ac " + _audio.N(G.MT_AUDIO_NUM_CHANNELS) + " -i \"" + _path + ".pcm\" -c:a aac -b:a " + _audio.N(G.MT_AUDIO_AVG_BYTES_PER_SECOND) * 8;
+                    args += " -f s16le -ar " + _audio.N(Guids.MT_AUDIO_SAMPLES_PER_SECOND) + " -ac " + _audio.N(Guids.MT_AUDIO_NUM_CHANNELS) + " -i \"" + _path + ".pcm\" -c:a aac -b:a " + _audio.N(Guids.MT_AUDIO_AVG_BYTES_PER_SECOND) * 8;
                 }
                 Process mux = Run("ffmpeg", args + " -c:v copy -y \"" + _path + "\"", false, false);
                 mux.WaitForExit();
@@ -191,14 +191,14 @@ namespace CyraliaMedia {
             // As on Windows, converting to RGB32 needs advanced video processing.
             public int SetCurrentMediaType(int stream, IntPtr reserved, IMFMediaType t) {
                 if (!Advanced) return BAD_TYPE;
-                _current = (Attrs)t; _current.D[G.MT_FRAME_SIZE] = Video.N(G.MT_FRAME_SIZE);
+                _current = (Attrs)t; _current.D[Guids.MT_FRAME_SIZE] = Video.N(Guids.MT_FRAME_SIZE);
                 return 0;
             }
 
             public int ReadSample(int stream, int control, out int actual, out int flags, out long time, out IMFSample s) {
                 actual = 0; flags = 0; time = 0; s = null;
                 if (_dec == null) _dec = Run("ffmpeg", "-i \"" + Path + "\" -v quiet -f rawvideo -pix_fmt bgr0 -", false, true);
-                long size = Video.N(G.MT_FRAME_SIZE), rate = Video.N(G.MT_FRAME_RATE);
+                long size = Video.N(Guids.MT_FRAME_SIZE), rate = Video.N(Guids.MT_FRAME_RATE);
                 var data = new byte[(size >> 32) * (size & 0xFFFFFFFF) * 4];
                 int got = 0, k;
                 while (got < data.Length && (k = _dec.StandardOutput.BaseStream.Read(data, got, data.Length - got)) > 0) got += k;
