@@ -74,7 +74,7 @@ namespace BrineTra {
             // clipping on narrow windows.
             Func<Control[], FlowLayoutPanel> row = cs => { var f = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true, Margin = new Padding(0, 2, 0, 8) }; f.Controls.AddRange(cs); return f; };
             Action<string, Control> add = (name, c) => {
-                var l = new Label { Text = name, AutoSize = true, Font = Ui.F(10, FontStyle.Bold), ForeColor = Ui.Ink, Margin = new Padding(0, 9, 0, 0) };
+                var l = new Label { Text = name, AutoSize = true, Font = Ui.Font(10, FontStyle.Bold), ForeColor = Ui.Ink, Margin = new Padding(0, 9, 0, 0) };
                 t.Controls.Add(l); t.Controls.Add(c);
             };
 
@@ -95,7 +95,7 @@ namespace BrineTra {
             note.Height = 66; note.Dock = DockStyle.Top; note.Width = 560; note.Margin = new Padding(0, 8, 0, 0);
             t.Controls.Add(note);
             Controls.Add(t); t.BringToFront();
-            _rec.Font = Ui.F(11, FontStyle.Bold); _rec.Padding = new Padding(14, 6, 14, 6);
+            _rec.Font = Ui.Font(11, FontStyle.Bold); _rec.Padding = new Padding(14, 6, 14, 6);
 
             UpdateDir();
             _pick.Click += (s, e) => PickRegion();

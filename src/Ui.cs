@@ -14,7 +14,7 @@ namespace CyraliaShared {
         // A test can point this elsewhere.
         public static string UpdateUrl = ConfigurationManager.AppSettings["UpdateUrl"];
 
-        public static Font F(float size, FontStyle style) { return new Font("Malgun Gothic", size, style); }
+        public static Font Font(float size, FontStyle style) { return new Font("Malgun Gothic", size, style); }
 
         public static Button Btn(string text, bool primary) {
             var b = new Button { Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, Margin = new Padding(0, 2, 8, 0), Padding = new Padding(8, 2, 8, 2),
@@ -24,16 +24,16 @@ namespace CyraliaShared {
         }
 
         public static void Setup(Form f, string title, Size size) {
-            f.Text = title; f.Size = size; f.Font = F(9.5f, FontStyle.Regular);
+            f.Text = title; f.Size = size; f.Font = Font(9.5f, FontStyle.Regular);
             f.BackColor = Color.White; f.StartPosition = FormStartPosition.CenterScreen;
         }
 
         // 업데이트 확인이 채울 링크를 숨겨 둔 채로 돌려준다.
         public static LinkLabel Header(Form f, string title, string sub) {
             var p = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Brand, Padding = new Padding(22, 10, 22, 0) };
-            var upd = new LinkLabel { AutoSize = true, Dock = DockStyle.Right, Visible = false, LinkColor = Color.White, Font = F(9.5f, FontStyle.Bold) };
+            var upd = new LinkLabel { AutoSize = true, Dock = DockStyle.Right, Visible = false, LinkColor = Color.White, Font = Font(9.5f, FontStyle.Bold) };
             p.Controls.Add(new Label { Text = sub, AutoSize = true, Dock = DockStyle.Top, ForeColor = Color.White });
-            p.Controls.Add(new Label { Text = title, AutoSize = true, Dock = DockStyle.Top, ForeColor = Color.White, Font = F(16, FontStyle.Bold) });
+            p.Controls.Add(new Label { Text = title, AutoSize = true, Dock = DockStyle.Top, ForeColor = Color.White, Font = Font(16, FontStyle.Bold) });
             p.Controls.Add(upd);
             f.Controls.Add(p);
             return upd;
