@@ -30,7 +30,7 @@ namespace BrineTra {
         readonly Stopwatch _clock = new Stopwatch();
         readonly List<short> _sysLeft = new List<short>(), _micLeft = new List<short>();
         Thread _thread;
-        IMFSinkWriter _w;
+        IMFSinkWriter _writer;
         long _soundFrames;
 
         public void Start() { _thread = new Thread(Run) { IsBackground = true }; _thread.Start(); }
@@ -39,7 +39,7 @@ namespace BrineTra {
         void Run() {
             try {
                 MF.Startup();
-                MF.Check(MF.MFCreateSinkWriterFromURL(Path, IntPtr.Zero, null, out _w), "저장 파일");
+                MF.Check(MF.MFCreateSinkWriterFromURL(Path, IntPtr.Zero, null, out _writer), "저장 파일");
                 Action<IMFMediaType> video = t => {
                     MF.U64(t, Guids.MT_FRAME_SIZE, (long)OutW << 32 | (uint)OutH);
                     MF.U64(t, Guids.MT_FRAME_RATE, (long)Fps << 32 | 1);
@@ -50,9 +50,9 @@ namespace BrineTra {
                 video(v); video(vin);
                 MF.U32(v, Guids.MT_AVG_BITRATE, (int)(Bpp * OutW * OutH * Fps));
                 MF.U32(vin, Guids.MT_DEFAULT_STRIDE, OutW * 4); // top-down
-                int vs, aus = -1;
-                MF.Check(_w.AddStream(v, out vs), "H.264");
-                MF.Check(_w.SetInputMediaType(vs, vin, null), "RGB32");
+                int videoStream, audioStream = -1;
+                MF.Check(_writer.AddStream(v, out videoStream), "H.264");
+                MF.Check(_writer.SetInputMediaType(videoStream, vin, null), "RGB32");
                 if (Sys != null || Mic != null) {
                     IMFMediaType a = MF.Type(Guids.MediaType_Audio, Guids.Audio_AAC), pcm = MF.Type(Guids.MediaType_Audio, Guids.Audio_PCM);
                     foreach (IMFMediaType t in new[] { a, pcm }) {
@@ -60,18 +60,18 @@ namespace BrineTra {
                     }
                     MF.U32(a, Guids.MT_AUDIO_AVG_BYTES_PER_SECOND, 24000);
                     MF.U32(pcm, Guids.MT_AUDIO_BLOCK_ALIGNMENT, 4); MF.U32(pcm, Guids.MT_AUDIO_AVG_BYTES_PER_SECOND, Rate * 4);
-                    MF.Check(_w.AddStream(a, out aus), "AAC");
-                    MF.Check(_w.SetInputMediaType(aus, pcm, null), "PCM");
+                    MF.Check(_writer.AddStream(a, out audioStream), "AAC");
+                    MF.Check(_writer.SetInputMediaType(audioStream, pcm, null), "PCM");
                 }
-                MF.Check(_w.BeginWriting(), "쓰기 시작");
-                Loop(vs, aus);
-                MF.Check(_w.DoFinalize(), "마무리");
+                MF.Check(_writer.BeginWriting(), "쓰기 시작");
+                Loop(videoStream, audioStream);
+                MF.Check(_writer.DoFinalize(), "마무리");
             } catch (Exception e) { Error = e; }
             finally { Sys?.Stop(); Mic?.Stop(); }
             Finished?.Invoke();
         }
 
-        void Loop(int vs, int aus) {
+        void Loop(int videoStream, int audioStream) {
             using (var shot = new Bitmap(Area.Width, Area.Height, PixelFormat.Format32bppRgb))
             using (var g = Graphics.FromImage(shot)) {
                 long frame = 0;
@@ -79,37 +79,37 @@ namespace BrineTra {
                 while (!Stop) {
                     if (Paused) { _clock.Stop(); Sys?.Read(); Mic?.Read(); Thread.Sleep(10); continue; }
                     _clock.Start();
-                    long now = _clock.Elapsed.Ticks, at = frame * 10000000L / Fps;
-                    if (at > now) { Thread.Sleep((int)Math.Min(10, (at - now) / 10000 + 1)); continue; }
+                    long now = _clock.Elapsed.Ticks, at = frame * TimeSpan.TicksPerSecond / Fps;
+                    if (at > now) { Thread.Sleep((int)Math.Min(10, (at - now) / TimeSpan.TicksPerMillisecond + 1)); continue; }
                     // Frame times that passed while the last frame was being written are skipped.
-                    long due = now * Fps / 10000000L;
+                    long due = now * Fps / TimeSpan.TicksPerSecond;
                     if (due > frame) { Dropped += due - frame; frame = due; }
                     g.CopyFromScreen(Area.Location, Point.Empty, Area.Size);
                     if (Cursor) {
                         var c = Cursors.Default; Point p = System.Windows.Forms.Cursor.Position;
                         c.Draw(g, new Rectangle(new Point(p.X - Area.X - c.HotSpot.X, p.Y - Area.Y - c.HotSpot.Y), SystemInformation.CursorSize));
                     }
-                    Write(vs, frame * 10000000L / Fps, OutW * OutH * 4, ptr => {
+                    Write(videoStream, frame * TimeSpan.TicksPerSecond / Fps, OutW * OutH * 4, ptr => {
                         using (var b = new Bitmap(OutW, OutH, OutW * 4, PixelFormat.Format32bppRgb, ptr))
                         using (var bg = Graphics.FromImage(b)) bg.DrawImage(shot, 0, 0, OutW, OutH);
                     });
                     Frames++; frame++;
-                    if (aus >= 0) Sound(aus, now);
+                    if (audioStream >= 0) Sound(audioStream, now);
                 }
                 _clock.Stop();
-                if (aus >= 0) Sound(aus, _clock.Elapsed.Ticks);
+                if (audioStream >= 0) Sound(audioStream, _clock.Elapsed.Ticks);
             }
         }
 
         // The sound due by the clock, from each source (zero where it has none yet), mixed with its Gain.
-        void Sound(int aus, long now) {
-            int n = (int)(now * Rate / 10000000L - _soundFrames);
+        void Sound(int audioStream, long now) {
+            int n = (int)(now * Rate / TimeSpan.TicksPerSecond - _soundFrames);
             if (n <= 0) return;
             var mix = new int[n * 2];
             Take(Sys, _sysLeft, mix); Take(Mic, _micLeft, mix);
             var pcm = new short[mix.Length];
             for (int i = 0; i < mix.Length; i++) pcm[i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, mix[i]));
-            Write(aus, _soundFrames * 10000000L / Rate, pcm.Length * 2, ptr => Marshal.Copy(pcm, 0, ptr, pcm.Length));
+            Write(audioStream, _soundFrames * TimeSpan.TicksPerSecond / Rate, pcm.Length * 2, ptr => Marshal.Copy(pcm, 0, ptr, pcm.Length));
             _soundFrames += n;
         }
 
@@ -129,7 +129,7 @@ namespace BrineTra {
             b.Unlock(); b.SetCurrentLength(len);
             MF.Check(MF.MFCreateSample(out s), "샘플");
             s.AddBuffer(b); s.SetSampleTime(time);
-            try { MF.Check(_w.WriteSample(stream, s), "쓰기"); }
+            try { MF.Check(_writer.WriteSample(stream, s), "쓰기"); }
             finally { Marshal.ReleaseComObject(s); Marshal.ReleaseComObject(b); }
         }
     }
