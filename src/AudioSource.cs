@@ -22,7 +22,7 @@ namespace BrineTra {
                 Marshal.WriteInt16(f, 12, 4); Marshal.WriteInt16(f, 14, 16); Marshal.WriteInt16(f, 16, 0);
                 // AUTOCONVERTPCM | SRC_DEFAULT_QUALITY lets Windows convert from the device's own format; LOOPBACK records what plays.
                 int flags = unchecked((int)0x88000000) | (system ? 0x20000 : 0);
-                try { Marshal.ThrowExceptionForHR(s._client.Initialize(0, flags, 10000000, 0, f, IntPtr.Zero)); } finally { Marshal.FreeHGlobal(f); }
+                try { Marshal.ThrowExceptionForHR(s._client.Initialize(0, flags, TimeSpan.TicksPerSecond, 0, f, IntPtr.Zero)); } finally { Marshal.FreeHGlobal(f); }
                 iid = typeof(IAudioCaptureClient).GUID;
                 Marshal.ThrowExceptionForHR(s._client.GetService(ref iid, out o));
                 s._capture = (IAudioCaptureClient)o;

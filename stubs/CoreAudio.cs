@@ -55,7 +55,7 @@ namespace BrineTra {
         public int Start() { _clock.Start(); return 0; }
         public int Stop() { _clock.Stop(); return 0; }
 
-        public int GetNextPacketSize(out int frames) { frames = (int)Math.Min(Packet, _clock.Elapsed.Ticks * 48 / 10000 - _given); return 0; }
+        public int GetNextPacketSize(out int frames) { frames = (int)Math.Min(Packet, _clock.Elapsed.Ticks * 48 / TimeSpan.TicksPerMillisecond - _given); return 0; }
 
         public int GetBuffer(out IntPtr data, out int frames, out int flags, out long devicePosition, out long qpcPosition) {
             GetNextPacketSize(out frames);

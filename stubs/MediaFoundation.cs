@@ -65,16 +65,16 @@ namespace CyraliaMedia {
             r = null;
             Process p = Run("ffprobe", "-show_entries stream=codec_type,width,height,r_frame_rate:format=duration -of default=nw=1 \"" + url + "\"", false, true);
             if (p == null) return NO_CODEC;
-            var sr = new SourceReader { Path = url, Advanced = a != null && ((Attrs)a).N(Guids.SR_ENABLE_ADVANCED_VIDEO_PROCESSING) != 0 };
+            var sr = new SourceReader { Path = url, Advanced = a != null && ((Attrs)a).Number(Guids.SR_ENABLE_ADVANCED_VIDEO_PROCESSING) != 0 };
             Attrs cur = null;
             foreach (string line in p.StandardOutput.ReadToEnd().Split('\n')) {
                 string[] kv = line.Trim().Split('=');
                 if (kv[0] == "codec_type" && kv[1] == "video" && sr.Video == null) cur = sr.Video = Media(Guids.MediaType_Video);
                 else if (kv[0] == "codec_type") { cur = null; if (kv[1] == "audio" && sr.Audio == null) sr.Audio = Media(Guids.MediaType_Audio); }
-                else if (kv[0] == "width" && cur != null) cur.D[Guids.MT_FRAME_SIZE] = long.Parse(kv[1]) << 32;
-                else if (kv[0] == "height" && cur != null) cur.D[Guids.MT_FRAME_SIZE] = cur.N(Guids.MT_FRAME_SIZE) | long.Parse(kv[1]);
-                else if (kv[0] == "r_frame_rate" && cur != null) { string[] f = kv[1].Split('/'); cur.D[Guids.MT_FRAME_RATE] = long.Parse(f[0]) << 32 | long.Parse(f[1]); }
-                else if (kv[0] == "duration" && kv[1] != "N/A") sr.Duration = (long)(double.Parse(kv[1], System.Globalization.CultureInfo.InvariantCulture) * 1e7);
+                else if (kv[0] == "width" && cur != null) cur.Values[Guids.MT_FRAME_SIZE] = long.Parse(kv[1]) << 32;
+                else if (kv[0] == "height" && cur != null) cur.Values[Guids.MT_FRAME_SIZE] = cur.Number(Guids.MT_FRAME_SIZE) | long.Parse(kv[1]);
+                else if (kv[0] == "r_frame_rate" && cur != null) { string[] f = kv[1].Split('/'); cur.Values[Guids.MT_FRAME_RATE] = long.Parse(f[0]) << 32 | long.Parse(f[1]); }
+                else if (kv[0] == "duration" && kv[1] != "N/A") sr.Duration = (long)(double.Parse(kv[1], System.Globalization.CultureInfo.InvariantCulture) * TimeSpan.TicksPerSecond);
             }
             p.WaitForExit();
             if (p.ExitCode != 0 || sr.Video == null && sr.Audio == null) return BAD_FILE;
@@ -82,7 +82,7 @@ namespace CyraliaMedia {
             return 0;
         }
 
-        static Attrs Media(Guid major) { var t = new Attrs(); t.D[Guids.MT_MAJOR_TYPE] = major; return t; }
+        static Attrs Media(Guid major) { var t = new Attrs(); t.Values[Guids.MT_MAJOR_TYPE] = major; return t; }
 
         // Wraps a managed object as a COM object of interface T.
         static T Com<T>(object o) { return (T)Marshal.GetTypedObjectForIUnknown(Marshal.GetComInterfaceForObject(o, typeof(T)), typeof(ComObject)); }
@@ -95,12 +95,12 @@ namespace CyraliaMedia {
         }
 
         sealed class Attrs : IMFMediaType {
-            public readonly Dictionary<Guid, object> D = new Dictionary<Guid, object>();
-            public int SetUINT32(Guid key, int v) { D[key] = v; return 0; }
-            public int SetUINT64(Guid key, long v) { D[key] = v; return 0; }
-            public int GetUINT64(Guid key, out long v) { object o; bool ok = D.TryGetValue(key, out o) && o is long; v = ok ? (long)o : 0; return ok ? 0 : NOT_FOUND; }
-            public int SetGUID(Guid key, Guid v) { D[key] = v; return 0; }
-            public long N(Guid key) { object o; return D.TryGetValue(key, out o) ? Convert.ToInt64(o) : 0; }
+            public readonly Dictionary<Guid, object> Values = new Dictionary<Guid, object>();
+            public int SetUINT32(Guid key, int v) { Values[key] = v; return 0; }
+            public int SetUINT64(Guid key, long v) { Values[key] = v; return 0; }
+            public int GetUINT64(Guid key, out long v) { object o; bool ok = Values.TryGetValue(key, out o) && o is long; v = ok ? (long)o : 0; return ok ? 0 : NOT_FOUND; }
+            public int SetGUID(Guid key, Guid v) { Values[key] = v; return 0; }
+            public long Number(Guid key) { object o; return Values.TryGetValue(key, out o) ? Convert.ToInt64(o) : 0; }
         }
 
         [ComVisible(true)]
@@ -134,11 +134,11 @@ namespace CyraliaMedia {
 
             public int BeginWriting() {
                 foreach (Attrs t in _streams) {
-                    if (!Guids.MediaType_Video.Equals(t.D[Guids.MT_MAJOR_TYPE])) { _audio = t; _pcm = File.Create(_path + ".pcm"); continue; }
-                    long size = t.N(Guids.MT_FRAME_SIZE), rate = t.N(Guids.MT_FRAME_RATE);
+                    if (!Guids.MediaType_Video.Equals(t.Values[Guids.MT_MAJOR_TYPE])) { _audio = t; _pcm = File.Create(_path + ".pcm"); continue; }
+                    long size = t.Number(Guids.MT_FRAME_SIZE), rate = t.Number(Guids.MT_FRAME_RATE);
                     _num = rate >> 32; _den = rate & 0xFFFFFFFF;
                     _enc = Run("ffmpeg", "-f rawvideo -pix_fmt bgr0 -s " + (size >> 32) + "x" + (size & 0xFFFFFFFF) + " -r " + _num + "/" + _den + " -i - -c:v libx264 -preset veryfast -pix_fmt yuv420p -b:v " +
-                        t.N(Guids.MT_AVG_BITRATE) + " -y \"" + _path + ".v.mp4\"", true, false);
+                        t.Number(Guids.MT_AVG_BITRATE) + " -y \"" + _path + ".v.mp4\"", true, false);
                     if (_enc == null) return NO_CODEC;
                     _feed = new Thread(() => { foreach (byte[] f in _queue.GetConsumingEnumerable()) _enc.StandardInput.BaseStream.Write(f, 0, f.Length); }) { IsBackground = true };
                     _feed.Start();
@@ -153,10 +153,10 @@ namespace CyraliaMedia {
                 var data = new byte[len];
                 Marshal.Copy(p, data, 0, len);
                 b.Unlock();
-                if (!Guids.MediaType_Video.Equals(_streams[index].D[Guids.MT_MAJOR_TYPE])) { _pcm.Write(data, 0, data.Length); return 0; }
+                if (!Guids.MediaType_Video.Equals(_streams[index].Values[Guids.MT_MAJOR_TYPE])) { _pcm.Write(data, 0, data.Length); return 0; }
                 long t; s.GetSampleTime(out t);
                 // Frame slots that passed with no sample repeat the last frame.
-                for (long n = (t * _num / _den + 5000000) / 10000000; _last != null && _frames < n; _frames++) _queue.Add(_last);
+                for (long n = (t * _num / _den + TimeSpan.TicksPerSecond / 2) / TimeSpan.TicksPerSecond; _last != null && _frames < n; _frames++) _queue.Add(_last);
                 _queue.Add(data); _frames++;
                 _last = data;
                 return 0;
@@ -169,7 +169,7 @@ namespace CyraliaMedia {
                 string args = "-i \"" + _path + ".v.mp4\"";
                 if (_pcm != null) {
                     _pcm.Close();
-                    args += " -f s16le -ar " + _audio.N(Guids.MT_AUDIO_SAMPLES_PER_SECOND) + " -ac " + _audio.N(Guids.MT_AUDIO_NUM_CHANNELS) + " -i \"" + _path + ".pcm\" -c:a aac -b:a " + _audio.N(Guids.MT_AUDIO_AVG_BYTES_PER_SECOND) * 8;
+                    args += " -f s16le -ar " + _audio.Number(Guids.MT_AUDIO_SAMPLES_PER_SECOND) + " -ac " + _audio.Number(Guids.MT_AUDIO_NUM_CHANNELS) + " -i \"" + _path + ".pcm\" -c:a aac -b:a " + _audio.Number(Guids.MT_AUDIO_AVG_BYTES_PER_SECOND) * 8;
                 }
                 Process mux = Run("ffmpeg", args + " -c:v copy -y \"" + _path + "\"", false, false);
                 mux.WaitForExit();
@@ -191,19 +191,19 @@ namespace CyraliaMedia {
             // As on Windows, converting to RGB32 needs advanced video processing.
             public int SetCurrentMediaType(int stream, IntPtr reserved, IMFMediaType t) {
                 if (!Advanced) return BAD_TYPE;
-                _current = (Attrs)t; _current.D[Guids.MT_FRAME_SIZE] = Video.N(Guids.MT_FRAME_SIZE);
+                _current = (Attrs)t; _current.Values[Guids.MT_FRAME_SIZE] = Video.Number(Guids.MT_FRAME_SIZE);
                 return 0;
             }
 
             public int ReadSample(int stream, int control, out int actual, out int flags, out long time, out IMFSample s) {
                 actual = 0; flags = 0; time = 0; s = null;
                 if (_dec == null) _dec = Run("ffmpeg", "-i \"" + Path + "\" -v quiet -f rawvideo -pix_fmt bgr0 -", false, true);
-                long size = Video.N(Guids.MT_FRAME_SIZE), rate = Video.N(Guids.MT_FRAME_RATE);
+                long size = Video.Number(Guids.MT_FRAME_SIZE), rate = Video.Number(Guids.MT_FRAME_RATE);
                 var data = new byte[(size >> 32) * (size & 0xFFFFFFFF) * 4];
                 int got = 0, k;
                 while (got < data.Length && (k = _dec.StandardOutput.BaseStream.Read(data, got, data.Length - got)) > 0) got += k;
                 if (got < data.Length) { flags = 0x2; return 0; } // end of stream
-                time = _n++ * 10000000L * (rate & 0xFFFFFFFF) / (rate >> 32);
+                time = _n++ * TimeSpan.TicksPerSecond * (rate & 0xFFFFFFFF) / (rate >> 32);
                 var b = new Buffer(data); b.SetCurrentLength(data.Length);
                 var sm = new Sample(); sm.AddBuffer(b); sm.SetSampleTime(time);
                 s = Com<IMFSample>(sm);
